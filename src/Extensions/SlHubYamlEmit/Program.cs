@@ -390,7 +390,7 @@ static class Program
         if (string.IsNullOrEmpty(binDir)) return binDir;
         var p = binDir.Replace('/', '\\');
         var idx = p.IndexOf("\\ExtensionClasses", StringComparison.OrdinalIgnoreCase);
-        return idx < 0 ? binDir : p.Substring(0, idx + "\\ExtensionClasses".Length);
+        return idx < 0 ? binDir : binDir.Substring(0, idx + "\\ExtensionClasses".Length);
     }
 
     /// <summary>
