@@ -36,12 +36,12 @@ static class Program
 
             var warnings = new List<string>();
             var asms = LoadAssemblies(_binDir, warnings);
-            var smcType = FindType(asms, "Microsoft.Extensions.DependencyInjection.ServiceCollection");
-            if (smcType == null) { Console.Error.WriteLine("ServiceCollection type not found in bin."); return 3; }
+            var serviceCollectionType = FindType(asms, "Microsoft.Extensions.DependencyInjection.ServiceCollection");
+            if (serviceCollectionType == null) { Console.Error.WriteLine("ServiceCollection type not found in bin."); return 3; }
             var compType = FindType(asms, compTypeName);
             if (compType == null) { Console.Error.WriteLine("Composition type not found: " + compTypeName); return 4; }
 
-            var collection = Activator.CreateInstance(smcType);
+            var collection = Activator.CreateInstance(serviceCollectionType);
             var instance = Activator.CreateInstance(compType, true);
             var method = compType.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
                 .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == 1);
@@ -60,7 +60,7 @@ static class Program
     {
         var regs = new List<Reg>();
         var registered = new HashSet<string>(StringComparer.Ordinal);     // every service that is registered
-        var implByService = new Dictionary<string, Type>(StringComparer.Ordinal); // implementation name -> implementation type, for graph walking
+        var implByName = new Dictionary<string, Type>(StringComparer.Ordinal); // implementation name -> implementation type, for graph walking
 
         foreach (var d in descriptors)
         {
@@ -96,7 +96,7 @@ static class Program
                     // parameter that is another construction of the same definition still matches.
                     if (svcType.IsGenericType) registered.Add(FullName(svcType.GetGenericTypeDefinition()));
                 }
-                if (impl != null && !implByService.ContainsKey(reg.ImplFull)) implByService[reg.ImplFull] = impl;
+                if (impl != null && !implByName.ContainsKey(reg.ImplFull)) implByName[reg.ImplFull] = impl;
             }
             catch (Exception ex) { warnings.Add("descriptor: " + ex.Message); }
         }
@@ -104,7 +104,7 @@ static class Program
         // constructor edges: real class -> registration-satisfiable constructor arguments
         var edges = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         var externalDeps = new Dictionary<string, List<string>>(StringComparer.Ordinal);
-        foreach (var kv in implByService)
+        foreach (var kv in implByName)
         {
             try
             {
@@ -481,7 +481,7 @@ static class Program
         return asms;
     }
 
-    /// <summary>Resolve any dependency the probe's own folder could not by looking in the bin directory
+    /// <summary>Resolve any dependency the program's own folder could not by looking in the bin directory
     /// and then in the extra probe directories.</summary>
     private static System.Reflection.Assembly ResolveFromBin(object sender, ResolveEventArgs args)
     {
